@@ -534,10 +534,10 @@ public class CartPlus : MonoBehaviour
             return;
         }
         // It empties as the cart shrinks: the left end stays put so the bar reads left to right.
-        float fill = 1f - size;
+        float fill = size;
         float width = 0.6f; // the full width of the bar
         Vector3 scale = meterFill.localScale;
-        // At size 0.25 the fill is 0.75: scale.x 0.45 and position.x -0.3 + 0.225 = -0.075, so the
+        // At size 0.75 the fill is 0.75: scale.x 0.45 and position.x -0.3 + 0.225 = -0.075, so the
         // left edge stays at -0.3. The floor keeps the scale from reaching zero.
         scale.x = Mathf.Max(width * fill, 0.0001f);
         meterFill.localScale = scale;
