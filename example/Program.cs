@@ -16,14 +16,18 @@ public static class Host
 {
     public const float Frame = 1f / 60f;
 
-    // The game folder holds BepInEx/ (config/, AltaTor debug/) and StreamingAssets/. The game's
-    // prefabs are loaded, then the plug-in, as BepInEx's chainloader does: its entry in
-    // PluginInfos, Plugin added to a manager object, Awake run.
-    public static Plugin Load(string gameFolder)
+    // The game folder holds BepInEx/ (config/, AltaTor debug/) and StreamingAssets/.
+    public static void StartGame(string gameFolder)
     {
         Paths.BepInExRootPath = Path.Combine(gameFolder, "BepInEx");
         Application.streamingAssetsPath = Path.Combine(gameFolder, "StreamingAssets");
         VanillaPrefabs.Load();
+    }
+
+    // As BepInEx's chainloader does: the plug-in's entry in PluginInfos, Plugin added to a manager
+    // object, Awake run.
+    public static Plugin LoadPlugin()
+    {
         var info = new PluginInfo(typeof(Plugin).GetCustomAttribute<BepInPlugin>());
         Chainloader.PluginInfos[info.Metadata.GUID] = info;
         var manager = new GameObject("BepInEx_Manager");
@@ -68,7 +72,8 @@ public static class Program
     public static void Main(string[] args)
     {
         string folder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "AltaTor example game");
-        Host.Load(folder);
+        Host.StartGame(folder);
+        Host.LoadPlugin();
 
         Console.WriteLine("Shop:");
         foreach (var a in Items.RegisteredItems)
