@@ -135,18 +135,25 @@ public class CartPlusTests : GameTest
         Assert.Equal(CartPlusBuilder.MeterWidth, cart.transform.Find("Stasis Meter/Fill").localScale.x, 5);
     }
 
-    [Fact]
-    public void CartPlus_WithNoRoomToGrow_WaitsSmall()
+    // Shrinks the cart, puts something fixed where the full-size cart would reach, lets go, and
+    // gives it time to grow.
+    private GameObject ShrinkThenBlock(string name, Vector3 at, Vector3 size)
     {
         var cart = SpawnPlus();
         var hand = PressButton(cart);
         Host.Run(0.5f);
-        var doorway = new GameObject("Doorway").AddComponent<BoxCollider>();
-        doorway.transform.position = cart.transform.TransformPoint(new Vector3(0f, 0.4f, 0.9f));
-        doorway.size = new Vector3(3f, 1f, 0.1f);
-
+        var block = new GameObject(name).AddComponent<BoxCollider>();
+        block.transform.position = cart.transform.TransformPoint(at);
+        block.size = size;
         Host.LetGo(cart, hand);
         Host.Run(0.5f);
+        return cart;
+    }
+
+    [Fact]
+    public void CartPlus_WithNoRoomToGrow_WaitsSmall()
+    {
+        var cart = ShrinkThenBlock("Doorway", new Vector3(0f, 0.4f, 0.9f), new Vector3(3f, 1f, 0.1f));
 
         Near(CartSize, BodySize(cart.transform));
         Assert.True(Logged("C.A.R.T. Plus: no room to grow back yet (blocked by Doorway, layer Default)."));
@@ -155,19 +162,10 @@ public class CartPlusTests : GameTest
     [Fact]
     public void CartPlus_BlockedOnOneSide_GrowsTowardsTheOpenSide()
     {
-        var cart = SpawnPlus();
-        var start = cart.transform.position;
-        var hand = PressButton(cart);
-        Host.Run(0.5f);
-        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
-        wall.transform.position = cart.transform.TransformPoint(new Vector3(0.65f, 0.4f, 0f));
-        wall.size = new Vector3(0.1f, 2f, 4f);
-
-        Host.LetGo(cart, hand);
-        Host.Run(0.5f);
+        var cart = ShrinkThenBlock("Wall", new Vector3(0.65f, 0.4f, 0f), new Vector3(0.1f, 2f, 4f));
 
         Near(Vector3.Scale(CartSize, PlusSize), BodySize(cart.transform));
-        Near(start + new Vector3(-0.1f, 0f, 0f), cart.transform.position);
+        Near(new Vector3(0.9f, 0f, -2f), cart.transform.position);
         Assert.True(Logged("C.A.R.T. Plus: growing towards the open side (shift (-0.10, 0.00, 0.00))."));
     }
 

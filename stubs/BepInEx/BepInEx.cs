@@ -35,13 +35,7 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
-        {
-            DependencyGUID = guid;
-            Flags = flags;
-        }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -64,12 +58,10 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException(GetType().Name + " has no BepInPlugin attribute.");
-            Info = new PluginInfo(meta);
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

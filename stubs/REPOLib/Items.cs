@@ -27,7 +27,6 @@ namespace REPOLib.Modules
                 return null;
             }
             registered.Add(itemAttributes);
-            log.LogInfo($"Registered item \"{itemAttributes.item.itemName}\".");
             return itemAttributes;
         }
 

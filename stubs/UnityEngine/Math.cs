@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero => new(0f, 0f);
         public static Vector2 one => new(1f, 1f);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
@@ -24,7 +23,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public float this[int i]
         {
@@ -142,8 +140,6 @@ namespace UnityEngine
         public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.From(Num.Vector3.Transform(v.N, q.N));
 
         internal Num.Quaternion N => new(x, y, z, w);
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     // Unity's column-vector matrix, held as its transpose in System.Numerics' row-vector form.
@@ -152,7 +148,6 @@ namespace UnityEngine
         private Num.Matrix4x4 m;
         private Matrix4x4(Num.Matrix4x4 m) => this.m = m;
 
-        public static Matrix4x4 identity => new(Num.Matrix4x4.Identity);
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new(
             Num.Matrix4x4.CreateScale(s.N) * Num.Matrix4x4.CreateFromQuaternion(q.N) * Num.Matrix4x4.CreateTranslation(pos.N));
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(b.m * a.m);
@@ -181,7 +176,6 @@ namespace UnityEngine
             Encapsulate(b.c - b.e);
             Encapsulate(b.c + b.e);
         }
-        public override string ToString() => $"Center: {c}, Extents: {e}";
     }
 
     public struct Color
@@ -198,8 +192,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         }
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Color32

@@ -111,8 +111,6 @@ namespace UnityEngine
             else ignored.Remove((a, b));
         }
 
-        public static bool GetIgnoreCollision(Collider a, Collider b) => ignored.Contains((a, b)) || ignored.Contains((b, a));
-
         internal static Bounds WorldBox(Bounds local, Transform t) => Box(local, t.TransformPoint);
 
         // The axis-aligned box around the eight corners of a box, each mapped by the given function.
