@@ -42,9 +42,7 @@ internal partial class CartStretch {
             // Scaling moves a box whose centre is off its pivot, so the middle is put back where the
             // moved bounds want it.
             var offset = (min + max) * 0.5f - CartBounds(cart, box).center;
-            t.localPosition = localPosition + (t.parent != null
-                ? t.parent.InverseTransformVector(cart.TransformVector(offset))
-                : offset);
+            t.localPosition = localPosition + (t.parent != null ? ToLocal(cart, t.parent, offset) : offset);
         }
     }
 

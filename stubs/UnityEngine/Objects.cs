@@ -147,7 +147,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t is not null; t = t.parent)
-                if (t.gameObject.components.OfType<T>().FirstOrDefault() is T c)
+                if (t.gameObject.GetComponent<T>() is T c)
                     return c;
             return default;
         }
