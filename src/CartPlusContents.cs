@@ -207,10 +207,10 @@ internal class CartPlusContents
         PlayerTumble t = TumbleRef(p);
         PhysGrabObject obj = t != null && t.isActiveAndEnabled ? TumbleObjectRef(t) : null;
         // A tumbling player is judged by the middle of its tumble object; otherwise by its feet or
-        // a point LeaveMargin above them.
+        // its belt, PlayerUp above them.
         if (obj != null && Inside(Middle(obj), inCart, box, margin)) return true;
         return Inside(p.transform.position, inCart, box, margin)
-            || Inside(p.transform.position + Vector3.up * LeaveMargin, inCart, box, margin);
+            || Inside(p.transform.position + Vector3.up * PlayerUp, inCart, box, margin, PlayerUp);
     }
 
     //Takes the things in and starts the shrink: items scale about the basket's belt,

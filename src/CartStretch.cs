@@ -339,6 +339,8 @@ internal partial class CartStretch {
                     $"read {copy.vertices.Length} of {src.vertexCount} vertices");
         } catch (Exception e) {
             Plugin.Log.LogWarning($"Cart stretch: couldn't read mesh '{src.name}' ({e.Message}); it keeps its shape.");
+            // The half-made copy is kept from unloading, so it is freed here.
+            if (copy != null) Object.Destroy(copy);
             copy = null;
         }
         readableCopies[src] = copy;

@@ -59,6 +59,7 @@ internal static class OrbCartAssets {
         };
         if (!ImageConversion.LoadImage(tex, bytes)) {
             Plugin.Log.LogWarning($"Could not decode embedded asset '{res}'.");
+            Object.Destroy(tex);
             return null;
         }
         return tex;

@@ -20,9 +20,10 @@ internal static class OrbCartIcon
     /// </summary>
     internal static Sprite? Build(Item? pocketItem, GameObject pocketPrefab)
     {
+        Texture2D? icon = null;
         try
         {
-            Texture2D? icon = LoadPocketIcon(pocketItem, pocketPrefab);
+            icon = LoadPocketIcon(pocketItem, pocketPrefab);
             if (icon == null)
             {
                 Plugin.Log.LogWarning("Pocket C.A.R.T. icon not found; using the built-in Orb C.A.R.T. icon.");
@@ -32,6 +33,7 @@ internal static class OrbCartIcon
             if (icon.width != OverlaySize || icon.height != OverlaySize)
             {
                 Plugin.Log.LogWarning($"Pocket C.A.R.T. icon is {icon.width}x{icon.height}, expected {OverlaySize}; using the built-in icon.");
+                UnityEngine.Object.Destroy(icon);
                 return null;
             }
             Color32[] px = icon.GetPixels32();
@@ -55,6 +57,7 @@ internal static class OrbCartIcon
         catch (Exception e)
         {
             Plugin.Log.LogWarning($"Could not compose the Orb C.A.R.T. icon ({e.Message}); using the built-in icon.");
+            if (icon != null) UnityEngine.Object.Destroy(icon);
             return null;
         }
     }

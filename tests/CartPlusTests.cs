@@ -114,6 +114,8 @@ public class CartPlusTests : GameTest
         var vase = VanillaPrefabs.SpawnValuable("Vase", InBasket(cart), 1_000f, enemyOrb: false);
         var rider = VanillaPrefabs.SpawnPlayer("Rider", InBasket(cart, 0.3f, 0.5f), local: false);
         var visuals = rider.playerAvatarVisuals.transform;
+        // Feet sunk half a metre into the floor: the belt is still in the basket.
+        var sunk = VanillaPrefabs.SpawnPlayer("Sunk", cart.transform.TransformPoint(new Vector3(-0.3f, -0.5f, -0.5f)), local: false);
         var hand = PressButton(cart);
 
         Host.Run(0.2f);
@@ -122,6 +124,7 @@ public class CartPlusTests : GameTest
         Near(CartSize, BodySize(cart.transform));
         Near(Vector3.one * Small, vase.transform.localScale, 0.01f);
         Near(Vector3.one * Small, visuals.localScale);
+        Near(Vector3.one * Small, sunk.playerAvatarVisuals.transform.localScale);
         Assert.Equal(Color.green, Emission(cart, "Cart Handle (Stasis Button)/Knob Ring"));
         Assert.Equal(Color.green, Emission(cart, CartPlusBuilder.ButtonBarName));
         Assert.Equal(0.0001f, cart.transform.Find("Stasis Meter/Fill").localScale.x, 5);
