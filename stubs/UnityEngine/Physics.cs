@@ -85,8 +85,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        private static readonly HashSet<(Collider, Collider)> ignored = new();
-
         // The enabled colliders on active objects in the mask whose world box meets the query's.
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
@@ -105,11 +103,8 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            if (ignore) ignored.Add((a, b));
-            else ignored.Remove((a, b));
-        }
+        // There is no simulation, so no pair of colliders ever collides and there is nothing to ignore.
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         internal static Bounds WorldBox(Bounds local, Transform t) => Box(local, t.TransformPoint);
 
