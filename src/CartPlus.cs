@@ -19,7 +19,7 @@ public class CartPlus : MonoBehaviour
     /// </summary>
     private const float ShrinkSeconds = 0.4f;
     private const float GrowSeconds = 0.15f;
-    private static readonly Color MeterColor = new(0.3f, 1f, 0.4f);
+    internal static readonly Color MeterColor = new(0.3f, 1f, 0.4f);
     private const float ButtonPadding = 0.04f; // presses count this far outside the button
     private const float RoomMargin = 0.03f;   // overlaps this shallow don't block growing
     private const float RoomCheckEvery = 0.1f;
@@ -88,7 +88,7 @@ public class CartPlus : MonoBehaviour
         }
 
         // The 3D meter next to the button: full while the cart is big, empty once it is small.
-        meterFill = transform.Find("Stasis Meter/Fill");
+        meterFill = transform.Find(CartPlusBuilder.MeterName + "/Fill");
         if (meterFill != null)
         {
             Renderer r = meterFill.GetComponent<Renderer>();
@@ -113,7 +113,7 @@ public class CartPlus : MonoBehaviour
         }
 
         // The handle bar and the frame behind it are tinted along with the button.
-        foreach (string path in new[] { "Cart Handle Bar (Stasis Button)", "Cart Handle Frame (Stasis Button)" })
+        foreach (string path in new[] { CartPlusBuilder.ButtonBarName, "Cart Handle Frame (Stasis Button)" })
         {
             Transform t = transform.Find(path);
             Renderer r = t != null ? t.GetComponent<Renderer>() : null;
@@ -534,15 +534,14 @@ public class CartPlus : MonoBehaviour
             return;
         }
         // It empties as the cart shrinks: the left end stays put so the bar reads left to right.
-        float fill = size;
-        float width = 0.6f; // the full width of the bar
+        float width = CartPlusBuilder.MeterWidth;
         Vector3 scale = meterFill.localScale;
-        // At size 0.75 the fill is 0.75: scale.x 0.45 and position.x -0.3 + 0.225 = -0.075, so the
-        // left edge stays at -0.3. The floor keeps the scale from reaching zero.
-        scale.x = Mathf.Max(width * fill, 0.0001f);
+        // At size 0.75: scale.x 0.45 and position.x -0.3 + 0.225 = -0.075, so the left edge stays
+        // at -0.3. The floor keeps the scale from reaching zero.
+        scale.x = Mathf.Max(width * size, 0.0001f);
         meterFill.localScale = scale;
         Vector3 position = meterFill.localPosition;
-        position.x = -width * 0.5f + width * fill * 0.5f;
+        position.x = -width * 0.5f + width * size * 0.5f;
         meterFill.localPosition = position;
 
         if (meterMaterial != null)
@@ -627,7 +626,7 @@ public class CartPlus : MonoBehaviour
             {
                 material.SetColor("_EmissionColor", color);
             }
-            if (material.name.StartsWith("Stasis Button Shrink Icon"))
+            if (material.name.StartsWith(CartPlusBuilder.IconMaterialName))
             {
                 // This material adds its base offset to the icon offset.
                 material.mainTextureOffset = CartPlusBuilder.IconBaseOffset + icon; // it is a row of both icons

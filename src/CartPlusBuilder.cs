@@ -657,7 +657,7 @@ internal static class CartPlusBuilder
         // After the half turn, local -z faces out of the far end. At -0.012 the fill's back face
         // (-0.010) sits just clear of the backing's front (-0.005).
         MeterPart(meter.transform, "Fill", new Vector3(0, 0, -0.012f),
-            new Vector3(MeterWidth, Mathf.Min(0.07f, height * 0.4f), 0.004f), shader, new Color(0.3f, 1f, 0.4f), 3001);
+            new Vector3(MeterWidth, Mathf.Min(0.07f, height * 0.4f), 0.004f), shader, CartPlus.MeterColor, 3001);
     }
 
     private static void MeterPart(Transform parent, string name, Vector3 position, Vector3 size, Shader shader, Color color, int renderQueue)
