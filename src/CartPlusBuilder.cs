@@ -418,22 +418,22 @@ internal static class CartPlusBuilder
         {
             var b = kv.Value;
             bool behind = b.min.z < zCut - 0.01f;   // extends past the cut
-            bool pastEnd = b.max.z < zCut + 0.17f;  // ...and stops close to it
+            bool stopsNear = b.max.z < zCut + 0.17f;  // ...and stops close to it
             // This is true for a panel over 1 unit across and 0.5 tall, and such panels are kept
             // out even when they cross the cut. A piece spanning z -1.0 to -0.85 with the cut at
             // -0.975 passes both tests above (-1.0 < -0.985 and -0.85 < -0.805).
             bool wide = b.size.x > 1 && b.size.y > 0.5f; // not a wide panel
-            if (behind && pastEnd && !wide)
+            if (behind && stopsNear && !wide)
                 frame.Add(kv.Key);
         }
 
-        var bar3 = new List<int>[source.subMeshCount];
-        var frame3 = new List<int>[source.subMeshCount];
+        var barTris = new List<int>[source.subMeshCount];
+        var frameTris = new List<int>[source.subMeshCount];
         int count = 0;
         for (int s = 0; s < source.subMeshCount; s++)
         {
-            bar3[s] = [];
-            frame3[s] = [];
+            barTris[s] = [];
+            frameTris[s] = [];
             var f = faces[s];
             for (int t = 0; t + 2 < f.Length; t += 3)
             {
@@ -446,7 +446,7 @@ internal static class CartPlusBuilder
                 // Only triangles with every corner above BarMinY go to the bar. Triangles
                 // straddling that height stay in the full-width frame.
                 var patch = v[f[t]].y > BarMinY && v[f[t + 1]].y > BarMinY && v[f[t + 2]].y > BarMinY
-                    ? bar3[s] : frame3[s];
+                    ? barTris[s] : frameTris[s];
                 patch.Add(f[t]);
                 patch.Add(f[t + 1]);
                 patch.Add(f[t + 2]);
@@ -462,8 +462,8 @@ internal static class CartPlusBuilder
 
         // Both meshes share the same source arrays. An empty list makes MakeTurnedMesh build
         // nothing, so the bar or the frame can be absent on its own.
-        MakeTurnedMesh(ButtonBarName, bar3, source, v, norms, uvs, toCart, c, ButtonBarScale, body, mr, cartT);
-        MakeTurnedMesh("Cart Handle Frame (Stasis Button)", frame3, source, v, norms, uvs, toCart, c, 1f,
+        MakeTurnedMesh(ButtonBarName, barTris, source, v, norms, uvs, toCart, c, ButtonBarScale, body, mr, cartT);
+        MakeTurnedMesh("Cart Handle Frame (Stasis Button)", frameTris, source, v, norms, uvs, toCart, c, 1f,
             body, mr, cartT);
 
         Plugin.Log.LogInfo(string.Format("Stasis button: handle frame = {0} of the body's {1} pieces, {2} triangles (sticking out past z={3:F2}); bar above y={4:F2} narrowed to {5:P0}.",
@@ -480,7 +480,7 @@ internal static class CartPlusBuilder
     private static void MakeTurnedMesh(string name, List<int>[] subTris, Mesh src, Vector3[] cartV, Vector3[] n, Vector2[] uv, Matrix4x4 toCart, Vector3 c, float widthScale, Transform body, MeshRenderer mr, Transform cartT)
     {
         // Only the vertices the faces use, in first-use order.
-        var w = new Dictionary<int, int>();
+        var newIndex = new Dictionary<int, int>();
         var verts = new List<Vector3>();
         var norms = new List<Vector3>();
         var uvs = new List<Vector2>();
@@ -491,10 +491,10 @@ internal static class CartPlusBuilder
             outSub[s] = [];
             foreach (int oldIndex in subTris[s])
             {
-                if (!w.TryGetValue(oldIndex, out int i))
+                if (!newIndex.TryGetValue(oldIndex, out int i))
                 {
                     i = verts.Count;
-                    w[oldIndex] = i;
+                    newIndex[oldIndex] = i;
                     var v = cartV[oldIndex];
                     float x = c.x + (v.x - c.x) * widthScale;
                     // Narrowing happens about the center before the turn: with c.x 0, v.x 0.5 and

@@ -84,8 +84,8 @@ internal partial class CartStretch {
         var mf = t.GetComponent<MeshFilter>();
         if (mf != null && mf.sharedMesh != null)
             entries.Add(new MeshEntry(path, cart, mf, recipe: this));
-        foreach (var box2 in t.GetComponents<BoxCollider>())
-            entries.Add(new BoxEntry(path, cart, box2, recipe: this));
+        foreach (var boxCollider in t.GetComponents<BoxCollider>())
+            entries.Add(new BoxEntry(path, cart, boxCollider, recipe: this));
         foreach (var capsule in t.GetComponents<CapsuleCollider>())
             entries.Add(new CapsuleEntry(path, cart, capsule, recipe: this));
         // Children of a spanning part are judged on their own bounds, so one child can stretch

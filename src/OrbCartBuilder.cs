@@ -277,7 +277,7 @@ internal static class OrbCartBuilder
         if (box.boxChecker != null)
         {
             var checkerTransform = box.boxChecker.transform;
-            var checkerCenter = new Vector3(basket.center.x, rimY + 0.225f - BasketCenterX, basket.center.z);
+            var checkerCenter = new Vector3(basket.center.x, rimY + 0.225f - 0.02f, basket.center.z);
             var checkerSize = new Vector3(basket.size.x * 0.98f, 0.49f, basket.size.z * 0.98f);
             checkerTransform.localRotation = Quaternion.identity;
             // Set in world space because the checker may sit under the newly scaled box, so its
@@ -558,9 +558,9 @@ internal static class OrbCartBuilder
         text.overflowMode = TextOverflowModes.Overflow;
         // Dividing by the local scale gives the text rect the panel's world size. For example, a
         // scale of 0.1 gives a sizeDelta of 2.6 × 1.3. The 0.0001 floor avoids division by zero.
-        var autoScaleLossy = Mathf.Max(Mathf.Abs(textObject.transform.localScale.x), 0.0001f);
+        var scaleX = Mathf.Max(Mathf.Abs(textObject.transform.localScale.x), 0.0001f);
         text.rectTransform.sizeDelta = new Vector2(
-            FarScreenSize.x / autoScaleLossy,
+            FarScreenSize.x / scaleX,
             FarScreenSize.y / Mathf.Max(Mathf.Abs(textObject.transform.localScale.y), 0.0001f));
         text.enableAutoSizing = true;
         text.fontSizeMin = 0.1f;
